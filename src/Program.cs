@@ -104,7 +104,7 @@ namespace LanmeLio.LifeTest {
       if (all.Count == 0) return 3;
       // A negative RunIndex picks the latest run, and an index past the end is clamped to the last
       // run. For example, with 5 runs, --run 9 selects index 4.
-      var run = all[Math.Max(0, Math.Min(all.Count - 1, o.RunIndex < 0 ? all.Count - 1 : o.RunIndex))];
+      var run = all[Math.Max(0, Math.Min(all.Count - 1, o.RunIndex < 0 ? 0 : o.RunIndex))];
       var res = Analyzer.Analyze(run);
       Directory.CreateDirectory(dir);
       var fileBase = Exporter.FileBase(run);

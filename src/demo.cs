@@ -80,7 +80,7 @@ namespace LanmeLio.LifeTest
                 TestRun done = null;
                 // Finished is raised synchronously inside Finish, so done is set before the loop
                 // below checks State again.
-                eng.Finished += (r) => done = r;
+                eng.Finished += (rr) => done = rr;
                 eng.Start(new TestSetup { Workload = w, Length = len, StopLevel = stop }, sim.Read(clock.Now), Laptop, Conditions());
                 // At most 200 × 10 minutes, about 33 simulated hours. Each FastForward(10) is 40
                 // steps of 15 seconds.

@@ -1,0 +1,16 @@
+namespace LanmeLio.LifeTest
+{
+    /// <summary>
+    /// The page the window shows. Lower-cased, the names match the --screen values: home, running,
+    /// results, history and compare.
+    /// </summary>
+    internal enum View
+    {
+        Home,
+        Running,
+        Results,
+        History,
+        Compare,
+        NoBattery,
+    }
+}
