@@ -39,7 +39,7 @@ namespace BatteryLifeTest.Tests
         {
             var store = new RunStore(dir, false);
             store.Save(Demo.History()[1], false);
-            File.WriteAllText(Path.Combine(dir, "runs", "run-broken.json"), "{\"started\": \"2026-");
+            File.WriteAllText(Path.Combine(dir, "runs", "run-broken.json"), "not a run {");
             long logged = File.Exists(KitProgram.LogPath) ? new FileInfo(KitProgram.LogPath).Length : 0;
 
             Assert.Single(store.LoadAll());

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using LanmeLio.Kit;
@@ -16,7 +17,7 @@ namespace BatteryLifeTest.Tests
     /// </summary>
     internal sealed class Window : IDisposable
     {
-        private readonly List<string> answers = new List<string>();
+        private readonly List<KeyValuePair<string, Action<Form>>> answers = new List<KeyValuePair<string, Action<Form>>>();
         private readonly System.Windows.Forms.Timer answerer = new System.Windows.Forms.Timer { Interval = 50 };
 
         public Window(params string[] args)
@@ -37,7 +38,7 @@ namespace BatteryLifeTest.Tests
             var sw = Stopwatch.StartNew();
             while (!until())
             {
-                if (sw.ElapsedMilliseconds > timeoutMs) Assert.True(false, "timed out waiting");
+                if (sw.ElapsedMilliseconds > timeoutMs) Assert.Fail("timed out waiting");
                 Application.DoEvents();
                 Thread.Sleep(5);
             }
@@ -55,26 +56,34 @@ namespace BatteryLifeTest.Tests
             return Cards().OfType<T>().FirstOrDefault(c => title == null || c.Title == title);
         }
 
-        /// <summary>The visible button with this text, in the header or on a card on show.</summary>
-        public FlatButton Button(string text)
+        /// <summary>The visible button with this text, in the header or on a card on show (or on this card).</summary>
+        public FlatButton Button(string text, Control within = null)
         {
-            return All<FlatButton>(Form).FirstOrDefault(b => b.Text == text && Shown(b));
+            return All<FlatButton>(within ?? Form).FirstOrDefault(b => b.Text == text && Shown(b));
         }
 
-        public void Click(string text)
+        public void Click(string text, Control within = null)
         {
-            FlatButton b = Button(text);
+            FlatButton b = Button(text, within);
             Assert.True(b != null, "no button \"" + text + "\"");
             Assert.True(b.Enabled, "\"" + text + "\" is disabled");
             b.PerformClick();
             Application.DoEvents();
         }
 
-        /// <summary>Clicks the button with this text on the next dialog that opens.</summary>
-        public void WillAnswer(string text)
+        /// <summary>
+        /// Clicks the button with this text on the next dialog that opens, after fill has filled
+        /// it in; the dialog's caption goes to Asked.
+        /// </summary>
+        public void WillAnswer(string text, Action<Form> fill = null)
         {
-            answers.Add(text);
+            answers.Add(new KeyValuePair<string, Action<Form>>(text, fill));
         }
+
+        public List<string> Asked = new List<string>();
+
+        /// <summary>True once every answer has been given.</summary>
+        public bool Answered { get { return answers.Count == 0; } }
 
         private void Answer()
         {
@@ -82,13 +91,66 @@ namespace BatteryLifeTest.Tests
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (f == Form) continue;
-                Button b = All<Button>(f).FirstOrDefault(x => x.Text.Replace("&", "") == answers[0]);
+                Button b = All<Button>(f).FirstOrDefault(x => x.Text.Replace("&", "") == answers[0].Key);
                 if (b == null) continue;
+                Action<Form> fill = answers[0].Value;
                 answers.RemoveAt(0);
+                Asked.Add(f.Text);
+                if (fill != null) fill(f);
                 b.PerformClick();
                 return;
             }
         }
+
+        /// <summary>
+        /// Everything a card shows as text: its title and note, and the strings it holds, also
+        /// in its rows and metrics, joined by " | ".
+        /// </summary>
+        public static string Says(object card)
+        {
+            var parts = new List<string>();
+            Collect(card, parts, 0);
+            return string.Join(" | ", parts);
+        }
+
+        private static void Collect(object o, List<string> parts, int depth)
+        {
+            if (o == null || depth > 4 || (depth > 0 && o is Control) || o is Delegate) return;
+            Type type = o.GetType();
+            if (o is string) parts.Add((string)o);
+            else if (o is System.Collections.IEnumerable)
+                foreach (object x in (System.Collections.IEnumerable)o) Collect(x, parts, depth + 1);
+            else if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(KeyValuePair<,>))
+                Collect(type.GetProperty("Key").GetValue(o), parts, depth + 1);
+            else
+                for (Type t = type; t != null && t.Namespace != null && t.Namespace.StartsWith("LanmeLio", StringComparison.Ordinal); t = t.BaseType)
+                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                        Collect(f.GetValue(o), parts, depth + 1);
+        }
+
+        /// <summary>Clicks the tile with this title on a choice card.</summary>
+        public void Choose(string card, string tile)
+        {
+            ChoiceTile t = All<ChoiceTile>(Card<ChoiceCard>(card)).Single(x => x.TitleText == tile);
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(t, new object[] { EventArgs.Empty });
+            Application.DoEvents();
+        }
+
+        /// <summary>Presses a key as the window receives it.</summary>
+        public void Press(Keys key)
+        {
+            var args = new object[] { new Message(), key };
+            typeof(Form).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, args);
+            Application.DoEvents();
+        }
+
+        /// <summary>A private field of the window, for what a user sees only as pixels.</summary>
+        public T Field<T>(string name)
+        {
+            return (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
+        }
+
+        public string Subtitle { get { return Form.Controls.OfType<AppHeader>().Single().Subtitle; } }
 
         private static bool Shown(Control c)
         {
