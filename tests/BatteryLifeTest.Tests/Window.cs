@@ -115,7 +115,7 @@ namespace BatteryLifeTest.Tests
 
         private static void Collect(object o, List<string> parts, int depth)
         {
-            if (o == null || depth > 4 || (depth > 0 && o is Control) || o is Delegate) return;
+            if (o == null || depth > 6 || (depth > 0 && o is Control) || o is Delegate) return;
             Type type = o.GetType();
             if (o is string) parts.Add((string)o);
             else if (o is System.Collections.IEnumerable)
@@ -148,6 +148,23 @@ namespace BatteryLifeTest.Tests
         public T Field<T>(string name)
         {
             return (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
+        }
+
+        /// <summary>The context menu on show (Mono keeps every tool strip in ToolStripManager).</summary>
+        public ContextMenuStrip Menu()
+        {
+            var strips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            return strips.Select(r => r.Target).OfType<ContextMenuStrip>().LastOrDefault(m => m.Visible);
+        }
+
+        /// <summary>The control painted into a bitmap of its size, as it paints on screen.</summary>
+        public static System.Drawing.Bitmap Draw(Control c)
+        {
+            var bmp = new System.Drawing.Bitmap(c.Width, c.Height);
+            using (var g = System.Drawing.Graphics.FromImage(bmp))
+            using (var e = new PaintEventArgs(g, new System.Drawing.Rectangle(System.Drawing.Point.Empty, c.Size)))
+                typeof(Control).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { e });
+            return bmp;
         }
 
         public string Subtitle { get { return Form.Controls.OfType<AppHeader>().Single().Subtitle; } }

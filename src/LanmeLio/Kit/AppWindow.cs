@@ -265,13 +265,13 @@ namespace LanmeLio.Kit
             if (KitProgram.Background) WindowState = FormWindowState.Minimized;
         }
 
+        /// <summary>
+        /// The theme is not disposed with the window: Mono still hands queued visibility messages to
+        /// the cards after the window is gone, and they measure their text with the theme's fonts.
+        /// </summary>
         protected override void Dispose(bool disposing)
         {
-            if (disposing)
-            {
-                if (message != null) message.Dispose();
-                T.Dispose();
-            }
+            if (disposing && message != null) message.Dispose();
             base.Dispose(disposing);
         }
     }
