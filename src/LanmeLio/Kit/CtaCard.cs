@@ -53,22 +53,7 @@ namespace LanmeLio.Kit
             var shown = new List<FlatButton>();
             if (primary.Text.Length > 0) shown.Add(primary);
             if (secondary.Text.Length > 0) shown.Add(secondary);
-            var rows = new List<List<FlatButton>>();
-            var row = new List<FlatButton>();
-            int used = 0;
-            foreach (var b in shown)
-            {
-                if (row.Count > 0 && used + b.Width > inner)
-                {
-                    rows.Add(row);
-                    row = new List<FlatButton>();
-                    used = 0;
-                }
-                row.Add(b);
-                used += b.Width + T.S(8);
-            }
-            if (row.Count > 0) rows.Add(row);
-            return rows;
+            return Ui.ButtonRows(shown, inner, T.S(8));
         }
 
         private int TextHeight(int inner)

@@ -78,34 +78,13 @@ namespace LanmeLio.Kit
             return busy ? BarRect(width).Bottom + T.S(16) : Pad + TitleHeight + TextHeight(inner) + T.S(16);
         }
 
-        private List<List<FlatButton>> Rows(int inner)
-        {
-            var rows = new List<List<FlatButton>>();
-            var row = new List<FlatButton>();
-            int used = 0;
-            foreach (var b in buttons)
-            {
-                // A row always takes at least one button, even one wider than the space.
-                if (row.Count > 0 && used + b.Width > inner)
-                {
-                    rows.Add(row);
-                    row = new List<FlatButton>();
-                    used = 0;
-                }
-                row.Add(b);
-                used += b.Width + T.S(8);
-            }
-            if (row.Count > 0) rows.Add(row);
-            return rows;
-        }
-
         public override int MeasureHeight(int width)
         {
             int inner = Math.Max(10, width - Pad * 2);
             // Must match LayoutChildren and PaintContent: the text, the bar while busy, then the
             // button rows with 8 between them and a 4-unit margin under the last.
             int h = busy ? BarRect(width).Bottom : Pad + TitleHeight + TextHeight(inner);
-            var rows = Rows(inner - T.S(30));
+            var rows = Ui.ButtonRows(buttons, inner - T.S(30), T.S(8));
             if (rows.Count > 0) h = ButtonsTop(width) + rows.Count * (buttons[0].Height + T.S(8)) - T.S(8) + T.S(4);
             return h + Pad;
         }
@@ -115,7 +94,7 @@ namespace LanmeLio.Kit
             int inner = Math.Max(10, Width - Pad * 2);
             foreach (var b in buttons) b.SetTheme(T);
             int y = ButtonsTop(Width);
-            foreach (var row in Rows(inner - T.S(30)))
+            foreach (var row in Ui.ButtonRows(buttons, inner - T.S(30), T.S(8)))
             {
                 int x = TextLeft;
                 foreach (var b in row) { b.Location = new Point(x, y); x += b.Width + T.S(8); }
