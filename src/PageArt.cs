@@ -479,7 +479,7 @@ namespace LanmeLio.LifeTest
             Color dark = Palette.Ink(tone), line = Palette.Line(tone);
 
             var state = g.Save();
-            using (var clip = Round(new RectangleF(r.X, r.Y, r.Width, r.Height), t.S(8))) g.SetClip(clip);
+            using (var clip = Ui.Rounded(new RectangleF(r.X, r.Y, r.Width, r.Height), t.S(8))) g.SetClip(clip);
             float ground = oy + 0.8f * s;
             using (var b = new SolidBrush(motif == 2 ? Color.FromArgb(150, strong) : line))
                 g.FillRectangle(b, r.X, ground, r.Width, r.Bottom - ground);
@@ -596,20 +596,6 @@ namespace LanmeLio.LifeTest
             g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
         }
 
-        /// <summary>Rounded rectangle path; corners shrink to fit, e.g. radius 8 in a 10-high box gives 5.</summary>
-        private static GraphicsPath Round(RectangleF r, float radius)
-        {
-            var path = new GraphicsPath();
-            float d = Math.Min(radius * 2, Math.Min(r.Width, r.Height));
-            if (d < 1) { path.AddRectangle(r); return path; }
-            path.AddArc(r.X, r.Y, d, d, 180, 90);
-            path.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-            path.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-            path.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-            path.CloseFigure();
-            return path;
-        }
-
         /// <summary>
         /// One layout pass. In the measuring pass (Drawing false) every call only measures and
         /// returns the same heights as in the drawing pass, so a layout can size a box before it
@@ -675,11 +661,11 @@ namespace LanmeLio.LifeTest
             public void Box(Color fill, Color line, Rectangle r, int radius)
             {
                 if (!Drawing || r.Width <= 1 || r.Height <= 1) return;
-                using (var path = Round(new RectangleF(r.X, r.Y, r.Width, r.Height), radius))
+                using (var path = Ui.Rounded(new RectangleF(r.X, r.Y, r.Width, r.Height), radius))
                 using (var b = new SolidBrush(fill))
                     G.FillPath(b, path);
                 if (line.IsEmpty) return;
-                using (var path = Round(new RectangleF(r.X + 0.5f, r.Y + 0.5f, r.Width - 1, r.Height - 1), radius))
+                using (var path = Ui.Rounded(new RectangleF(r.X + 0.5f, r.Y + 0.5f, r.Width - 1, r.Height - 1), radius))
                 using (var p = new Pen(line))
                     G.DrawPath(p, path);
             }

@@ -22,13 +22,9 @@ namespace BatteryLifeTest.Tests
             store.Save(Demo.History()[1], false);
             using (var w = new Window("--fake-battery", "--data-dir", dir))
             {
-                w.Click("History");
-                var open = Window.All<FlatButton>(w.Card<ItemsCard>("All tests")).Where(b => b.Text == "Open").OrderBy(b => b.Top).ToList();
-                open[0].PerformClick();
+                w.OpenRun(null);
                 Assert.StartsWith("Quick test:", Window.Says(w.Card<NoticeCard>()));
-                w.Click("History");
-                open = Window.All<FlatButton>(w.Card<ItemsCard>("All tests")).Where(b => b.Text == "Open").OrderBy(b => b.Top).ToList();
-                open[1].PerformClick();
+                w.OpenRun("Old battery");
                 Assert.NotNull(w.Card<ScoreCard>());
                 Assert.Null(w.Card<NoticeCard>());
             }

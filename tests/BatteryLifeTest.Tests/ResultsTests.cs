@@ -16,16 +16,6 @@ namespace BatteryLifeTest.Tests
 
         public void Dispose() { Temp.Delete(dir); }
 
-        /// <summary>Opens the result of the run with this label from the history.</summary>
-        private static void Open(Window w, string label)
-        {
-            w.Click("History");
-            ItemsCard list = w.Card<ItemsCard>("All tests");
-            int index = w.Field<System.Collections.Generic.List<TestRun>>("runs").FindIndex(r => r.Label == label);
-            Window.All<FlatButton>(list).Where(b => b.Text == "Open").OrderBy(b => b.Top).ElementAt(index).PerformClick();
-            Application.DoEvents();
-        }
-
         private static Action<Form> SaveTo(string path, string expectedName)
         {
             return f =>
@@ -41,7 +31,7 @@ namespace BatteryLifeTest.Tests
         {
             using (var w = new Window("--demo"))
             {
-                Open(w, "Old battery");
+                w.OpenRun("Old battery");
                 TestRun run = w.Field<TestRun>("shownRun");
                 string name = Exporter.FileBase(run);
                 string png = Path.Combine(dir, "card.png"), csv = Path.Combine(dir, "readings.csv"), txt = Path.Combine(dir, "report.txt");
@@ -68,7 +58,7 @@ namespace BatteryLifeTest.Tests
             store.Save(Demo.History()[1], false);
             using (var w = new Window("--fake-battery", "--data-dir", dir))
             {
-                Open(w, "Old battery");
+                w.OpenRun("Old battery");
                 w.WillAnswer("Save", f => Window.All<TextBox>(f).Single().Text = "  Spare battery ");
                 w.Click("Rename");
                 Assert.Equal("Spare battery", w.Field<TestRun>("shownRun").Label);
@@ -98,7 +88,7 @@ namespace BatteryLifeTest.Tests
         {
             using (var w = new Window("--demo"))
             {
-                Open(w, "New battery");
+                w.OpenRun("New battery");
                 w.Click("Compare with…");
                 ContextMenuStrip menu = w.Menu();
                 Assert.Equal(2, menu.Items.Count);
@@ -113,7 +103,7 @@ namespace BatteryLifeTest.Tests
         {
             using (var w = new Window("--demo"))
             {
-                Open(w, "Old battery");
+                w.OpenRun("Old battery");
                 string battery = Browser.Opened(() => w.Click("Find a battery"));
                 Assert.StartsWith("https://lanmelio.com/go/battery?", battery);
                 Assert.Contains("maker=HP", battery);

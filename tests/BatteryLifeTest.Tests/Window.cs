@@ -56,6 +56,15 @@ namespace BatteryLifeTest.Tests
             return Cards().OfType<T>().FirstOrDefault(c => title == null || c.Title == title);
         }
 
+        /// <summary>Opens the result of the run with this label (null for none) from the history.</summary>
+        public void OpenRun(string label)
+        {
+            Click("History");
+            int index = Field<List<TestRun>>("runs").FindIndex(r => r.Label == label);
+            All<FlatButton>(Card<ItemsCard>("All tests")).Where(b => b.Text == "Open").OrderBy(b => b.Top).ElementAt(index).PerformClick();
+            Application.DoEvents();
+        }
+
         /// <summary>The visible button with this text, in the header or on a card on show (or on this card).</summary>
         public FlatButton Button(string text, Control within = null)
         {
