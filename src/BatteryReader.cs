@@ -384,10 +384,11 @@ namespace LanmeLio.LifeTest
 
         public void AdvanceTo(DateTime now)
         {
-            // The first call only sets the baseline; no energy moves.
+            // The first call only sets the baseline; no energy moves. So does a time before the
+            // last one: a new test's clock starts again from the wall clock.
             if (!started) { last = now; started = true; return; }
             double dt = (now - last).TotalSeconds;
-            if (dt <= 0) return;
+            if (dt <= 0) { last = now; return; }
             last = now;
             // The gap is rounded to whole seconds and capped at 36000. Gaps under half a second
             // give zero steps, and last has already moved forward.

@@ -186,6 +186,7 @@ namespace LanmeLio.LifeTest {
                     engine.Finish("Stopped when the app was closed", false);
                 } else {
                     engine.Abort();
+                    store.Delete(engine.Run);
                 }
             }
             poll.Stop();
@@ -1138,6 +1139,8 @@ namespace LanmeLio.LifeTest {
             if (!Quiet && MessageBox.Show(this, "Abort the test and discard its readings?", AppInfo.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             workCard.Canvas.Stop();
             engine.Abort();
+            // The checkpoints already saved go with the readings.
+            store.Delete(engine.Run);
             // Reset so that a later test starts from a clean comparison state.
             lastState = EngineState.Idle;
             if (demo) source = Demo.LiveBattery();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -49,11 +50,19 @@ namespace BatteryLifeTest.Tests
                 Assert.False(w.Button("Start test").Enabled);
                 Assert.Contains("Charge to at least 50% for a full rundown", Window.Says(w.Card<ButtonsCard>("3. Start")));
 
+                w.Field<Timer>("poll").Stop();
                 SimBattery battery = w.Field<SimBattery>("source");
                 battery.EnergyMWh = battery.FullMWh * 0.9;
                 w.Press(Keys.F5);
-                w.Pump(() => Window.Says(w.Card<StatCard>("Charge now")).Contains("90"));
+                w.Pump(() => Window.Says(w.Card<StatCard>("Charge now")).Contains("90"), 3000);
                 Assert.True(w.Button("Start test").Enabled);
+
+                w.Click("History");
+                w.Click("New test");
+                w.Field<Timer>("poll").Stop();
+                battery.EnergyMWh = battery.FullMWh * 0.7;
+                w.Press(Keys.F5);
+                w.Pump(() => Window.Says(w.Card<StatCard>("Charge now")).Contains("70"), 3000);
             }
         }
 
@@ -129,17 +138,52 @@ namespace BatteryLifeTest.Tests
         }
 
         [Fact]
-        public void ClosingTheWindowAbortsASimulatedTestWithoutAsking()
+        public void EachTestOnTheSimulatedBatteryDrainsAndAnAbortedOneLeavesNoRun()
         {
-            Window w = Fake();
+            string runs = Path.Combine(dir, "runs");
+            using (Window w = Fake("--sim-speed", "600", "--length", "quick"))
+            {
+                w.Click("Start test");
+                w.Pump(() => w.Card<ScoreCard>() != null, 60000);
+                w.Click("New test");
+                w.Choose("2. Choose how long", "Full rundown");
+                w.Click("Start test");
+                w.Pump(() => Directory.GetFiles(runs).Length == 2);
+                AssertDrains(w.Field<TestEngine>("engine").Run);
+
+                w.WillAnswer("Yes");
+                w.Click("Abort");
+                Assert.True(w.Answered);
+                Assert.Single(Directory.GetFiles(runs));
+                w.Click("Start test");
+                w.Pump(() => w.Field<TestEngine>("engine").Run.Samples.Count >= 2);
+                AssertDrains(w.Field<TestEngine>("engine").Run);
+            }
+        }
+
+        private static void AssertDrains(TestRun run)
+        {
+            Assert.True(run.Samples[1].RemainingMWh < run.Samples[0].RemainingMWh, "the battery stood still");
+        }
+
+        [Fact]
+        public void ClosingTheWindowAbortsASimulatedTestWithoutAskingAndKeepsNoRun()
+        {
+            Window w = Fake("--sim-speed", "600", "--length", "full");
             w.Click("Start test");
             TestEngine engine = w.Field<TestEngine>("engine");
+            w.Pump(() => Directory.Exists(Path.Combine(dir, "runs")) && Directory.GetFiles(Path.Combine(dir, "runs")).Length == 1);
             w.Form.Close();
             Assert.True(w.Form.IsDisposed || !w.Form.Visible);
             Assert.Equal(EngineState.Idle, engine.State);
             Assert.Empty(w.Asked);
             w.Dispose();
-            Assert.False(Directory.Exists(Path.Combine(dir, "runs")));
+            Assert.Empty(Directory.GetFiles(Path.Combine(dir, "runs")));
+            using (w = Fake())
+            {
+                Assert.DoesNotContain("didn't finish", Window.Says(w.Card<NoticeCard>()));
+                Assert.Empty(w.Field<List<TestRun>>("runs"));
+            }
         }
     }
 }

@@ -145,11 +145,15 @@ namespace BatteryLifeTest.Tests
             Application.DoEvents();
         }
 
-        /// <summary>Presses a key as the window receives it.</summary>
+        /// <summary>
+        /// Presses a key as the keyboard does: the control that has the focus (Mono's XplatUI
+        /// knows which) gets the key-down message first.
+        /// </summary>
         public void Press(Keys key)
         {
-            var args = new object[] { new Message(), key };
-            typeof(Form).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, args);
+            var focus = (IntPtr)Type.GetType("System.Windows.Forms.XplatUI, System.Windows.Forms").GetMethod("GetFocus", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            Message down = Message.Create(focus, 0x0100, (IntPtr)(int)key, IntPtr.Zero);   // WM_KEYDOWN
+            Control.FromHandle(focus).PreProcessMessage(ref down);
             Application.DoEvents();
         }
 

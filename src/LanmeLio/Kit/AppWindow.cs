@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -120,6 +121,10 @@ namespace LanmeLio.Kit
         protected void ShowCards(params CardBase[] shown)
         {
             body.SuspendLayout();
+            // A card that leaves with the focus hands it to the header, so that keys still reach
+            // the window: Mono would leave it on the removed card, and the window would hand it
+            // back there.
+            if (cards.Any(c => c.ContainsFocus && Array.IndexOf(shown, c) < 0)) Header.Focus();
             foreach (CardBase c in cards)
                 if (Array.IndexOf(shown, c) < 0) body.Controls.Remove(c);
             cards.Clear();
