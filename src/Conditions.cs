@@ -6,16 +6,9 @@ namespace LanmeLio.LifeTest
     /// </summary>
     internal sealed class Conditions
     {
-        /// <summary>Screen brightness in percent, 0–100.</summary>
-        public int? Brightness { get; set; }
-
-        /// <summary>The active power plan, for example "Balanced".</summary>
-        public string PlanName { get; set; }
-
-        /// <summary>The power mode on battery, for example "Best power efficiency".</summary>
-        public string ModeName { get; set; }
-
-        /// <summary>The charge in percent at which battery saver turns on by itself; 0 means never.</summary>
-        public int? SaverThreshold { get; set; }
+        public int? Brightness { get; set; }       // screen brightness in percent, 0–100
+        public string PlanName { get; set; }       // the active power plan, e.g. "Balanced"
+        public string ModeName { get; set; }       // the power mode on battery, e.g. "Best power efficiency"
+        public int? SaverThreshold { get; set; }   // charge % at which battery saver turns on by itself; 0 = never
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace LanmeLio.LifeTest
 {
@@ -14,9 +13,6 @@ namespace LanmeLio.LifeTest
         private const uint EsSystemRequired = 0x00000001;
         private const uint EsDisplayRequired = 0x00000002;
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern uint SetThreadExecutionState(uint flags);
-
         /// <summary>True between a Begin that Windows accepted and the next End.</summary>
         public static bool Active { get; private set; }
 
@@ -26,7 +22,7 @@ namespace LanmeLio.LifeTest
         /// </summary>
         public static void Begin()
         {
-            try { Active = SetThreadExecutionState(EsContinuous | EsSystemRequired | EsDisplayRequired) != 0; }
+            try { Active = NativeMethods.SetThreadExecutionState(EsContinuous | EsSystemRequired | EsDisplayRequired) != 0; }
             catch (Exception ex)
             {
                 if (ex is OutOfMemoryException) throw;
@@ -42,7 +38,7 @@ namespace LanmeLio.LifeTest
         {
             if (!Active) return;
             Active = false;
-            try { SetThreadExecutionState(EsContinuous); }
+            try { NativeMethods.SetThreadExecutionState(EsContinuous); }
             catch (Exception ex) { if (ex is OutOfMemoryException) throw; }
         }
     }

@@ -20,24 +20,12 @@ namespace LanmeLio.LifeTest
         private static readonly Guid BalancedOverlay = new Guid("3af9b8d9-7c97-431d-ad78-34a8bfea439f");
         private static readonly Guid BestPerformance = new Guid("ded574b5-45a0-4f42-8737-46345c09c238");
 
-        /// <summary>The "Energy saver settings" subgroup of a power scheme.</summary>
+        // "Energy saver settings", and in it "Turn battery saver on automatically at" (a charge in
+        // percent, 0 for never).
         private static readonly Guid SaverSubgroup = new Guid("de830923-a562-41af-a086-e3a2c6bad2da");
-
-        /// <summary>"Turn battery saver on automatically at": a charge in percent, 0 for never.</summary>
         private static readonly Guid SaverThresholdSetting = new Guid("e69653ca-cf7f-4f05-aa73-cb833fa90ad4");
 
-        /// <summary>The first Windows 11 build; the power modes were renamed there.</summary>
-        private const int Windows11Build = 22000;
-
-        [DllImport("powrprof.dll")]
-        private static extern uint PowerGetActiveScheme(IntPtr userRootPowerKey, out IntPtr activePolicyGuid);
-
-        [DllImport("powrprof.dll")]
-        private static extern uint PowerReadDCValueIndex(IntPtr rootPowerKey, ref Guid schemeGuid, ref Guid subGroupOfPowerSettingsGuid,
-            ref Guid powerSettingGuid, out uint dcValueIndex);
-
-        [DllImport("kernel32.dll")]
-        private static extern IntPtr LocalFree(IntPtr memory);
+        private const int Windows11Build = 22000;   // the power modes were renamed here
 
         /// <summary>
         /// All four settings at once. osBuild picks the power mode names: build 22000 and up
@@ -49,8 +37,10 @@ namespace LanmeLio.LifeTest
         {
             var c = new Conditions();
             c.Brightness = ReadBrightness();
-            c.PlanName = Safe(ReadPlanName);
-            c.ModeName = Safe(delegate { return ReadModeName(osBuild); });
+            c.PlanName = ReadPlanName();
+            // The registry key may be missing or refused, and powrprof absent (Mono on Linux).
+            try { c.ModeName = ReadModeName(osBuild); }
+            catch (Exception ex) { if (ex is OutOfMemoryException) throw; }
             try { c.SaverThreshold = ReadSaverThreshold(); }
             catch (Exception ex) { if (ex is OutOfMemoryException) throw; }
             return c;
@@ -63,27 +53,18 @@ namespace LanmeLio.LifeTest
         /// </summary>
         public static int? ReadBrightness()
         {
-            try
+            List<Dictionary<string, object>> rows = Wmi.Query(@"root\wmi", "SELECT CurrentBrightness, Active FROM WmiMonitorBrightness", Timeout);
+            long? first = null;
+            foreach (Dictionary<string, object> row in rows)
             {
-                List<Dictionary<string, object>> rows = Wmi.Query(@"root\wmi", "SELECT CurrentBrightness, Active FROM WmiMonitorBrightness", Timeout);
-                long? first = null;
-                foreach (Dictionary<string, object> row in rows)
-                {
-                    long? v = Wmi.Long(row, "CurrentBrightness");
-                    if (v == null || v.Value < 0 || v.Value > 100) continue;
-                    if (Wmi.Bool(row, "Active") != false) return (int)v.Value;
-                    if (first == null) first = v;
-                }
-                return first == null ? (int?)null : (int)first.Value;
+                long? v = Wmi.Long(row, "CurrentBrightness");
+                if (v == null || v.Value < 0 || v.Value > 100) continue;
+                if (Wmi.Bool(row, "Active") != false) return (int)v.Value;
+                if (first == null) first = v;
             }
-            catch (Exception ex)
-            {
-                if (ex is OutOfMemoryException) throw;
-                return null;
-            }
+            return first == null ? (int?)null : (int)first.Value;
         }
 
-        /// <summary>The active power plan's name as Windows shows it, e.g. "Balanced".</summary>
         private static string ReadPlanName()
         {
             List<Dictionary<string, object>> rows = Wmi.Query(@"root\cimv2\power", "SELECT ElementName, IsActive FROM Win32_PowerPlan", Timeout);
@@ -97,11 +78,8 @@ namespace LanmeLio.LifeTest
             return null;
         }
 
-        /// <summary>
-        /// The power mode on battery, from the overlay scheme in ActiveOverlayDcPowerScheme:
-        /// 961cc777-… is best power efficiency, all zeros or 3af9b8d9-… balanced, ded574b5-…
-        /// best performance. Another or missing value gives null.
-        /// </summary>
+        // The power mode on battery, from the overlay scheme in ActiveOverlayDcPowerScheme: all
+        // zeros counts as balanced; another or missing value gives null.
         private static string ReadModeName(int osBuild)
         {
             object value;
@@ -119,34 +97,20 @@ namespace LanmeLio.LifeTest
             return null;
         }
 
-        /// <summary>
-        /// The active scheme's battery saver threshold on battery, in percent (0 means saver never
-        /// turns on by itself). Null when powrprof does not answer or the value is above 100.
-        /// </summary>
+        // Null when powrprof does not answer or the value is above 100.
         private static int? ReadSaverThreshold()
         {
             IntPtr scheme;
-            if (PowerGetActiveScheme(IntPtr.Zero, out scheme) != 0 || scheme == IntPtr.Zero) return null;
+            if (NativeMethods.PowerGetActiveScheme(IntPtr.Zero, out scheme) != 0 || scheme == IntPtr.Zero) return null;
             try
             {
                 Guid schemeGuid = (Guid)Marshal.PtrToStructure(scheme, typeof(Guid));
                 Guid subgroup = SaverSubgroup, setting = SaverThresholdSetting;
                 uint value;
-                if (PowerReadDCValueIndex(IntPtr.Zero, ref schemeGuid, ref subgroup, ref setting, out value) != 0) return null;
+                if (NativeMethods.PowerReadDCValueIndex(IntPtr.Zero, ref schemeGuid, ref subgroup, ref setting, out value) != 0) return null;
                 return value <= 100 ? (int)value : (int?)null;
             }
-            finally { LocalFree(scheme); }
-        }
-
-        /// <summary>Runs read, giving null for any failure: a missing registry key, access denied, no WMI.</summary>
-        private static string Safe(Func<string> read)
-        {
-            try { return read(); }
-            catch (Exception ex)
-            {
-                if (ex is OutOfMemoryException) throw;
-                return null;
-            }
+            finally { NativeMethods.LocalFree(scheme); }
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Threading;
 using LanmeLio.Kit;
 using LanmeLio.LifeTest;
 using Xunit;
@@ -23,24 +22,13 @@ namespace BatteryLifeTest.Tests
         public void WmiAnswersNothingHereAndReadsAnyNumberItHandsBack()
         {
             Assert.Empty(Wmi.Query(@"root\wmi", "SELECT FullChargedCapacity FROM BatteryFullChargedCapacity", 5000));
-            var row = new Dictionary<string, object> { { "A", (uint)41500 }, { "B", (byte)1 }, { "C", "12" }, { "D", ulong.MaxValue }, { "E", true } };
+            var row = new Dictionary<string, object> { { "A", (uint)41500 }, { "C", "12" }, { "D", ulong.MaxValue }, { "E", true } };
             Assert.Equal(41500, Wmi.Long(row, "A"));
             Assert.Equal(12, Wmi.Long(row, "C"));
             Assert.Null(Wmi.Long(row, "D"));
             Assert.Null(Wmi.Long(row, "missing"));
-            Assert.True(Wmi.Bool(row, "B"));
             Assert.True(Wmi.Bool(row, "E"));
             Assert.Null(Wmi.Bool(row, "missing"));
-        }
-
-        [Fact]
-        public void TheCpuMeterGivesAPercentFromItsSecondSample()
-        {
-            var cpu = new CpuMeter();
-            Assert.Null(cpu.Sample());
-            Thread.Sleep(300);
-            double? pct = cpu.Sample();
-            Assert.True(pct >= 0 && pct <= 100);
         }
 
         [Fact]

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Management;
 using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
-using System.Threading;
 
 namespace LanmeLio.Kit
 {
@@ -17,44 +15,23 @@ namespace LanmeLio.Kit
         /// <summary>
         /// Runs query in scope (for example @"root\cimv2", "SELECT Model FROM
         /// Win32_ComputerSystem") and returns one dictionary per row, property name to value, with
-        /// names matched case-insensitively as WMI does. Arrays stay arrays (ChassisTypes arrives
-        /// as ushort[]). The query runs on a background thread and is waited for at most timeoutMs;
-        /// after that, or on any error, or where there is no WMI (Mono on Linux), the result is an
-        /// empty list. Only OutOfMemoryException is thrown. Failures are not logged: they repeat on
-        /// every poll on a machine without WMI.
+        /// names matched case-insensitively as WMI does. WMI's connection and enumeration wait at
+        /// most timeoutMs each. On any error, or where there is no WMI (Mono on Linux), the result
+        /// is an empty list. Only OutOfMemoryException is thrown. Failures are not logged: they
+        /// repeat on every poll on a machine without WMI.
         /// </summary>
         public static List<Dictionary<string, object>> Query(string scope, string query, int timeoutMs)
         {
-            List<Dictionary<string, object>> rows = null;
-            Exception fatal = null;
-            try
-            {
-                var worker = new Thread(delegate()
-                {
-                    try { rows = Run(scope, query, timeoutMs); }
-                    catch (OutOfMemoryException ex) { fatal = ex; }
-                    catch (Exception) { }   // no WMI here, or it refused the query: no rows
-                });
-                worker.IsBackground = true;
-                worker.Start();
-                // A query still running after the timeout is left to finish on its own; its rows
-                // are dropped.
-                if (!worker.Join(Math.Max(0, timeoutMs))) return new List<Dictionary<string, object>>();
-            }
+            try { return Run(scope, query, timeoutMs); }
             catch (Exception ex)
             {
                 if (ex is OutOfMemoryException) throw;
-                return new List<Dictionary<string, object>>();
+                return new List<Dictionary<string, object>>();   // no WMI here, or it refused the query
             }
-            if (fatal != null) ExceptionDispatchInfo.Capture(fatal).Throw();
-            return rows ?? new List<Dictionary<string, object>>();
         }
 
-        /// <summary>
-        /// All System.Management use sits here, so that on a platform without the assembly the
-        /// load failure is thrown at the call (inside the caller's try) rather than when the
-        /// caller is compiled. Not inlined for the same reason.
-        /// </summary>
+        // All System.Management use sits here and is not inlined, so that where the assembly
+        // can't load, the failure is thrown inside Query's try.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static List<Dictionary<string, object>> Run(string scope, string query, int timeoutMs)
         {
@@ -83,49 +60,22 @@ namespace LanmeLio.Kit
             return rows;
         }
 
-        /// <summary>
-        /// The row's value as a bool: a bool as it is, a number as "not zero" (1 is true, 0 is
-        /// false), a string "true"/"false" in any case or digits ("1"). Null when the row or key
-        /// is missing, the value is null, or it is anything else.
-        /// </summary>
+        /// <summary>The row's WMI boolean; null when the row or key is missing or the value isn't a bool.</summary>
         public static bool? Bool(Dictionary<string, object> row, string key)
         {
             object v = Value(row, key);
-            if (v == null) return null;
-            if (v is bool) return (bool)v;
-            string s = v as string;
-            if (s != null)
-            {
-                bool b;
-                if (bool.TryParse(s.Trim(), out b)) return b;
-            }
-            long? n = ToLong(v);
-            return n == null ? (bool?)null : n.Value != 0;
+            return v is bool ? (bool)v : (bool?)null;
         }
 
         /// <summary>
         /// The row's value as a long, from any integer type WMI hands back (byte, sbyte, short,
-        /// ushort, int, uint, long, ulong), a bool (1 or 0) or a string of digits ("22631",
-        /// "-5", read with the invariant culture). Null when the row or key is missing, the value
-        /// is null, does not fit a long (a ulong above long.MaxValue) or is anything else.
+        /// ushort, int, uint, long, ulong) or a string of digits ("22631", "-5", read with the
+        /// invariant culture). Null when the row or key is missing, the value is null, does not
+        /// fit a long (a ulong above long.MaxValue) or is anything else.
         /// </summary>
         public static long? Long(Dictionary<string, object> row, string key)
         {
             object v = Value(row, key);
-            if (v == null) return null;
-            if (v is bool) return (bool)v ? 1 : 0;
-            return ToLong(v);
-        }
-
-        private static object Value(Dictionary<string, object> row, string key)
-        {
-            if (row == null || key == null) return null;
-            object v;
-            return row.TryGetValue(key, out v) ? v : null;
-        }
-
-        private static long? ToLong(object v)
-        {
             if (v is byte) return (byte)v;
             if (v is sbyte) return (sbyte)v;
             if (v is short) return (short)v;
@@ -145,6 +95,13 @@ namespace LanmeLio.Kit
                 if (long.TryParse(s.Trim(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out n)) return n;
             }
             return null;
+        }
+
+        private static object Value(Dictionary<string, object> row, string key)
+        {
+            if (row == null || key == null) return null;
+            object v;
+            return row.TryGetValue(key, out v) ? v : null;
         }
     }
 }
