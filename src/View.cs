@@ -2,7 +2,7 @@ namespace LanmeLio.LifeTest
 {
     /// <summary>
     /// The page the window shows. Lower-cased, the names match the --screen values: home, running,
-    /// results, history and compare.
+    /// results, history, compare and nobattery.
     /// </summary>
     internal enum View
     {

@@ -37,10 +37,8 @@ namespace LanmeLio.Kit
             set { titleNote = value; Invalidate(); }
         }
 
-        /// <summary>Columns of the window's 12-column grid the card takes.</summary>
         public int Span { get; set; }
 
-        /// <summary>The colour of the stripe on the card's left edge; none while empty.</summary>
         public Color Accent
         {
             get { return accent; }
@@ -49,7 +47,6 @@ namespace LanmeLio.Kit
 
         protected Theme T { get; private set; }
 
-        /// <summary>The inner padding on every side.</summary>
         protected int Pad { get { return T.S(20); } }
 
         /// <summary>The title line and the gap under it; 0 without a title.</summary>
@@ -58,7 +55,6 @@ namespace LanmeLio.Kit
             get { return string.IsNullOrEmpty(title) ? 0 : Ui.Measure("Ag", T.CardTitle).Height + T.S(12); }
         }
 
-        /// <summary>The padded area under the title.</summary>
         protected Rectangle ContentRect
         {
             get { return new Rectangle(Pad, Pad + TitleHeight, Math.Max(0, Width - Pad * 2), Math.Max(0, Height - Pad * 2 - TitleHeight)); }
@@ -70,7 +66,6 @@ namespace LanmeLio.Kit
             Controls.Add(button);
         }
 
-        /// <summary>The height the card needs at the given width.</summary>
         public abstract int MeasureHeight(int width);
 
         protected virtual void LayoutChildren()

@@ -44,22 +44,13 @@ namespace LanmeLio.Kit
     }
 
     /// <summary>
-    /// A line chart in the style of the result image: a light panel with a legend (a short
-    /// coloured bar and the name of each series), grid lines with y labels on the left, the lines
-    /// and about six x labels under the plot. The card always measures the same height, so two
-    /// charts at Span 6 share a row.
-    /// <para>
-    /// The y axis runs from YMin to YMax where they are set. An unset bound comes from the data and
-    /// the reference lines, on a round step of about a quarter of the range: with YMin = 0 and a
-    /// peak of 23 W the step is 5 and the axis ends at 25 W. With both bounds set the range is cut
-    /// into four, so 0–100% shows 0, 25, 50, 75 and 100%. Values outside the axis are drawn at its
-    /// edge.
-    /// </para>
-    /// <para>
-    /// A NaN breaks a line, and a piece of fewer than two points draws nothing. When nothing would
-    /// be drawn (no series, or no two neighbouring values in any series) the plot shows EmptyText
-    /// instead of the grid, the lines and the reference lines.
-    /// </para>
+    /// A line chart in the style of the result image: a light panel with a legend, grid lines with
+    /// y labels (ending in YUnit) on the left, the lines and about six x labels under the plot. The
+    /// card always measures the same height, so two charts at Span 6 share a row. The y axis runs
+    /// from YMin; with YMax set the range is cut into four, so 0–100% shows 0, 25, 50, 75 and
+    /// 100%, and without it the top is the first round step over the data and the reference
+    /// lines. A NaN breaks a line, and a piece of fewer than two points draws nothing; with
+    /// nothing to draw the plot shows EmptyText instead.
     /// </summary>
     internal sealed class ChartCard : CardBase
     {
@@ -69,32 +60,29 @@ namespace LanmeLio.Kit
         private readonly List<string> labels = new List<string>();
         private readonly List<ChartLine> lines = new List<ChartLine>();
         private string yUnit, emptyText;
-        private double? yMin, yMax;
+        private double yMin;
+        private double? yMax;
 
         public ChartCard(Theme t, string title) : base(t) { Title = title; }
 
-        /// <summary>Appended to the y labels, for example " W" (5 W) or "%" (25%).</summary>
         public string YUnit
         {
             get { return yUnit; }
             set { yUnit = value; Invalidate(); }
         }
 
-        /// <summary>The bottom of the y axis; from the data while null.</summary>
-        public double? YMin
+        public double YMin
         {
             get { return yMin; }
             set { yMin = value; Invalidate(); }
         }
 
-        /// <summary>The top of the y axis; from the data and the reference lines while null.</summary>
         public double? YMax
         {
             get { return yMax; }
             set { yMax = value; Invalidate(); }
         }
 
-        /// <summary>Shown muted in the middle of the plot when there is nothing to draw.</summary>
         public string EmptyText
         {
             get { return emptyText; }
@@ -109,25 +97,20 @@ namespace LanmeLio.Kit
         public void SetData(IList<ChartSeries> newSeries, IList<string> xLabels)
         {
             series.Clear();
-            if (newSeries != null)
-                foreach (ChartSeries s in newSeries)
-                    if (s != null) series.Add(new ChartSeries(s.Name, s.Color, s.Values != null ? new List<double>(s.Values) : new List<double>()));
+            foreach (ChartSeries s in newSeries) series.Add(new ChartSeries(s.Name, s.Color, new List<double>(s.Values)));
             labels.Clear();
-            if (xLabels != null) labels.AddRange(xLabels);
+            labels.AddRange(xLabels);
             Invalidate();
         }
 
-        /// <summary>Replaces the reference lines; null clears them.</summary>
+        // Null clears the lines.
         public void SetLines(IList<ChartLine> newLines)
         {
             lines.Clear();
-            if (newLines != null)
-                foreach (ChartLine l in newLines)
-                    if (l != null) lines.Add(l);
+            if (newLines != null) lines.AddRange(newLines);
             Invalidate();
         }
 
-        /// <summary>The chart panel under the title: 220 units, so the card is 260 plus the title.</summary>
         private int ChartHeight { get { return T.S(220); } }
 
         public override int MeasureHeight(int width)
@@ -135,7 +118,6 @@ namespace LanmeLio.Kit
             return Pad + TitleHeight + ChartHeight + Pad;
         }
 
-        /// <summary>True when some series has two neighbouring values that are not NaN.</summary>
         private bool HasLine()
         {
             foreach (ChartSeries s in series)
@@ -144,44 +126,29 @@ namespace LanmeLio.Kit
             return false;
         }
 
-        /// <summary>
-        /// The y axis: its bottom, its top and the step between grid lines. The bounds that are not
-        /// set follow the data and the reference lines as the class summary describes.
-        /// </summary>
         private void Axis(out double lo, out double hi, out double step)
         {
-            double dataLo = double.PositiveInfinity, dataHi = double.NegativeInfinity;
-            foreach (ChartSeries s in series)
-                foreach (double v in s.Values)
-                    if (!double.IsNaN(v) && !double.IsInfinity(v)) { dataLo = Math.Min(dataLo, v); dataHi = Math.Max(dataHi, v); }
-            foreach (ChartLine l in lines)
-                if (!double.IsNaN(l.Value) && !double.IsInfinity(l.Value)) { dataLo = Math.Min(dataLo, l.Value); dataHi = Math.Max(dataHi, l.Value); }
-            // Only reached with a line to draw, so only infinite values leave these unset.
-            if (dataLo > dataHi) { dataLo = 0; dataHi = 1; }
-            lo = yMin ?? dataLo;
-            hi = yMax ?? dataHi;
-            if (yMin.HasValue && yMax.HasValue)
+            lo = yMin;
+            if (yMax.HasValue)
             {
+                hi = yMax.Value;
                 // Reversed or equal bounds fall back to a range of 1 above the bottom.
                 if (hi <= lo) hi = lo + 1;
                 step = (hi - lo) / 4;
                 return;
             }
+            double peak = double.NegativeInfinity;
+            foreach (ChartSeries s in series)
+                foreach (double v in s.Values)
+                    if (!double.IsNaN(v) && !double.IsInfinity(v)) peak = Math.Max(peak, v);
+            foreach (ChartLine l in lines)
+                if (!double.IsNaN(l.Value) && !double.IsInfinity(l.Value)) peak = Math.Max(peak, l.Value);
             // As in the result image: a round step from a quarter of the range (at least 1), then
-            // the free end moves out by whole steps until it covers the data. For example 0 to
-            // 23 W gives a step of 5 and a top of 25 W.
-            step = Ui.NiceStep(Math.Max(1, hi - lo) / 4);
-            if (!yMin.HasValue) lo = Math.Floor(lo / step) * step;
-            if (!yMax.HasValue)
-            {
-                double top = lo + step * 4;
-                while (top < hi) top += step;
-                hi = top;
-            }
-            else if (hi <= lo)
-            {
-                lo = hi - step * 4;
-            }
+            // the top moves out by whole steps until it covers the data. For example 0 to 23 W
+            // gives a step of 5 and a top of 25 W.
+            step = Ui.NiceStep(Math.Max(1, peak - lo) / 4);
+            hi = lo + step * 4;
+            while (hi < peak) hi += step;
         }
 
         private string AxisLabel(double v)
@@ -311,10 +278,7 @@ namespace LanmeLio.Kit
             }
         }
 
-        /// <summary>
-        /// One series as ResultImage.Line draws it: a NaN breaks the line into pieces, and a piece
-        /// of fewer than two points is not drawn, so an isolated reading leaves no mark.
-        /// </summary>
+        // As ResultImage.Line draws a series: an isolated reading between NaNs leaves no mark.
         private void Line(Graphics g, IList<double> values, Func<int, float> x, Func<double, float> y, Color color)
         {
             using (var pen = new Pen(color, T.F(2.2)))

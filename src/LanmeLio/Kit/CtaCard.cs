@@ -43,10 +43,6 @@ namespace LanmeLio.Kit
             Invalidate();
         }
 
-        /// <summary>
-        /// The buttons that have a label, in rows: a row takes buttons while they fit with a gap
-        /// of 8 after each, and always at least one.
-        /// </summary>
         private List<List<FlatButton>> Rows(int inner)
         {
             // Visible can't tell: it is false for every child while the card itself is hidden.

@@ -9,7 +9,7 @@ namespace LanmeLio.Kit
     /// only). It sizes itself to its glyph and text, is clicked by mouse, Enter or Space, and is
     /// greyed while disabled. Compact makes it lower and narrower.
     /// </summary>
-    internal sealed class FlatButton : Control, IButtonControl
+    internal sealed class FlatButton : Control
     {
         private Theme theme;
         private ButtonKind kind;
@@ -56,10 +56,6 @@ namespace LanmeLio.Kit
             theme = t;
             FitSize();
         }
-
-        DialogResult IButtonControl.DialogResult { get; set; }
-
-        void IButtonControl.NotifyDefault(bool value) { }
 
         /// <summary>Clicks the button as a user would; nothing happens while it is disabled.</summary>
         public void PerformClick()

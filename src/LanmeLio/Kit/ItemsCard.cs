@@ -5,9 +5,11 @@ using System.Drawing;
 namespace LanmeLio.Kit
 {
     /// <summary>
-    /// One row of an ItemsCard: an icon in the tone, a title with an optional value on the same
-    /// line, a detail under it, optional chips and an optional action button. For example
-    /// <c>new Item(Tone.Good, "On battery", "The charger is unplugged.") { Value = "unplugged" }</c>.
+    /// One row of an ItemsCard: an icon in the tone (or the Glyph on a soft circle, where the icon
+    /// font has it), a title with an optional Value at the end of its line (a pill tinted in the
+    /// tone, or plain text with PlainValue), a detail under it, optional chips and an optional
+    /// action button. For example new Item(Tone.Good, "On battery", "The charger is unplugged.")
+    /// { Value = "unplugged" }.
     /// </summary>
     internal sealed class Item
     {
@@ -25,25 +27,14 @@ namespace LanmeLio.Kit
 
         public string Title { get; private set; }
 
-        /// <summary>Wrapped under the title in small muted text; nothing when null.</summary>
         public string Detail { get; set; }
 
-        /// <summary>
-        /// Shown at the right end of the title line, as a pill tinted in the tone unless
-        /// PlainValue is set; nothing when null or empty.
-        /// </summary>
         public string Value { get; set; }
 
-        /// <summary>Shows the value as plain text in the text colour instead of a tinted pill.</summary>
         public bool PlainValue { get; set; }
 
-        /// <summary>
-        /// An icon-font character drawn in the tone's colour on a soft circle instead of the
-        /// tone's status icon. Where the icon font is missing the status icon is drawn anyway.
-        /// </summary>
         public string Glyph { get; set; }
 
-        /// <summary>The kind of the action button; Secondary unless set.</summary>
         public ButtonKind ActionKind { get; set; }
 
         public string ActionLabel { get; private set; }
@@ -52,12 +43,11 @@ namespace LanmeLio.Kit
 
         public Action OnAction { get; private set; }
 
-        /// <summary>The chips in the order they were added: text and tone.</summary>
         public IReadOnlyList<KeyValuePair<string, Tone>> Chips { get { return chips; } }
 
         /// <summary>
         /// Gives the row a button that runs onClick; a second call replaces the first. Returns the
-        /// item, so the kind can follow: <c>i.WithAction("Open", glyph, open).ActionKind = ButtonKind.Link</c>.
+        /// item, so the kind can follow: i.WithAction("Open", glyph, open).ActionKind = ButtonKind.Link.
         /// </summary>
         public Item WithAction(string label, string glyph, Action onClick)
         {
@@ -67,7 +57,6 @@ namespace LanmeLio.Kit
             return this;
         }
 
-        /// <summary>Adds a chip under the detail; an empty text adds nothing. Returns the item.</summary>
         public Item Chip(string text, Tone tone)
         {
             if (!string.IsNullOrEmpty(text)) chips.Add(new KeyValuePair<string, Tone>(text, tone));
@@ -90,17 +79,12 @@ namespace LanmeLio.Kit
 
         public ItemsCard(Theme t, string title) : base(t) { Title = title; }
 
-        /// <summary>Shown muted while there are no items, for example "No tests yet."</summary>
         public string EmptyText
         {
             get { return emptyText; }
             set { emptyText = value; Invalidate(); }
         }
 
-        /// <summary>
-        /// Replaces the rows. The buttons of the old rows are removed and disposed, and each new
-        /// item with an action gets a new button of its ActionKind.
-        /// </summary>
         public void SetItems(IEnumerable<Item> items)
         {
             foreach (var r in rows)
@@ -130,28 +114,22 @@ namespace LanmeLio.Kit
             Invalidate();
         }
 
-        /// <summary>An item and its button, if it has an action.</summary>
         private sealed class Row
         {
             public Item Item;
             public FlatButton Button;
         }
 
-        /// <summary>
-        /// Where the parts of one row go at one width, relative to the row's top left corner (the
-        /// left of the content). PaintContent, LayoutChildren and MeasureHeight all use it, so they
-        /// always agree.
-        /// </summary>
+        // Where the parts of one row go at one width, from the row's top left corner.
+        // PaintContent, LayoutChildren and MeasureHeight all use it, so they always agree.
         private sealed class RowBox
         {
             public int TextWidth, TitleWidth, TitleY, ValueWidth, ValueY, DetailY, DetailHeight, ButtonX, ButtonY, Height;
             public readonly List<Point> ChipSpots = new List<Point>();
         }
 
-        /// <summary>The icon column: the text starts 40 units from the row's left.</summary>
         private int TextX { get { return T.S(40); } }
 
-        /// <summary>The room above and below each separator line.</summary>
         private int RowGap { get { return T.S(12); } }
 
         private int PillHeight { get { return Ui.Measure("Ag", T.SmallBold).Height + T.S(6); } }

@@ -32,13 +32,13 @@ namespace LanmeLio.Kit
             Invalidate();
         }
 
-        /// <summary>The key column, a third of the width; its text keeps 16 from the value.</summary>
+        // The key's text keeps 16 from the value column.
         private static int KeyColumn(int inner)
         {
             return inner / 3;
         }
 
-        /// <summary>The taller of key and value, at least one line, with 7 above and 7 below.</summary>
+        // The taller of key and value, at least one line, with 7 above and 7 below.
         private int RowHeight(int inner, Entry e)
         {
             int keyCol = KeyColumn(inner);
@@ -46,7 +46,7 @@ namespace LanmeLio.Kit
             return Math.Max(h, Ui.WrappedHeight(e.Value, T.Body, Math.Max(10, inner - keyCol))) + T.S(14);
         }
 
-        /// <summary>The first row starts 7 above the content, so its text lines up with the content's top.</summary>
+        // The first row starts 7 above the content, so its text lines up with the content's top.
         private int RowsTop
         {
             get { return Pad + TitleHeight - T.S(7); }
@@ -82,7 +82,6 @@ namespace LanmeLio.Kit
             }
         }
 
-        /// <summary>One row: key, value and the value's tone.</summary>
         private sealed class Entry
         {
             public Entry(string key, string value, Tone tone)

@@ -17,15 +17,12 @@ namespace LanmeLio.Kit
         private static readonly object LogLock = new object();
         private static int exitCode;
 
-        /// <summary>The capture folder of a capture run; null otherwise.</summary>
         public static string CaptureDir { get; private set; }
 
-        /// <summary>The file name of a capture, without ".png": the --screen value, or "window".</summary>
         public static string CaptureName { get; private set; }
 
         public static bool Background { get; private set; }
 
-        /// <summary>True when the flag is among the arguments, in any letter case.</summary>
         public static bool HasFlag(string[] args, string flag)
         {
             foreach (string a in args)
@@ -83,7 +80,6 @@ namespace LanmeLio.Kit
                 AppInfo.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
-        /// <summary>The error log, under the user's local app data.</summary>
         public static string LogPath
         {
             get

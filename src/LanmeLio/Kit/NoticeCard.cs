@@ -22,7 +22,6 @@ namespace LanmeLio.Kit
             BackColor = Palette.Soft(tone);
         }
 
-        /// <summary>False while there is no text to show.</summary>
         public bool HasContent
         {
             get { return !string.IsNullOrEmpty(text); }
@@ -63,31 +62,28 @@ namespace LanmeLio.Kit
             Invalidate();
         }
 
-        /// <summary>The padding above and below the content, less than Pad: a notice is one line.</summary>
+        // Above and below the content, less than Pad: a notice is one line.
         private int Inset
         {
             get { return T.S(14); }
         }
 
-        /// <summary>True when the button goes at the right of the text, leaving it 280 units or more.</summary>
         private bool Beside(int inner)
         {
             return button != null && inner - T.S(30) - button.Width - T.S(16) >= T.S(280);
         }
 
-        /// <summary>The text column: the width less the 30-unit icon column and a button beside it.</summary>
         private int TextWidth(int inner)
         {
             return Math.Max(10, inner - T.S(30) - (Beside(inner) ? button.Width + T.S(16) : 0));
         }
 
-        /// <summary>The text's height; at least 22 units, so the 20-unit icon fits a short line.</summary>
         private int TextHeight(int inner)
         {
+            // At least 22 units, so the 20-unit icon fits beside a short line.
             return Math.Max(T.S(22), Ui.WrappedHeight(text, T.Body, TextWidth(inner)));
         }
 
-        /// <summary>The line of icon and text, and the button when it is beside them.</summary>
         private int RowHeight(int inner)
         {
             int h = TextHeight(inner);

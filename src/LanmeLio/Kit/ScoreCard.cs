@@ -53,7 +53,6 @@ namespace LanmeLio.Kit
 
         private int CaptionHeight { get { return string.IsNullOrEmpty(caption) ? 0 : T.S(2) + Ui.Measure("Ag", T.SmallBold).Height; } }
 
-        /// <summary>The value and the caption under it; their width is that of the wider one.</summary>
         private Size TextBlock
         {
             get
@@ -64,10 +63,7 @@ namespace LanmeLio.Kit
             }
         }
 
-        /// <summary>
-        /// True when the value and caption fit inside the ring's hole with 6 units to spare on
-        /// each side: a 168-unit ring has a hole of about 137 units.
-        /// </summary>
+        // 6 units to spare on each side of the hole: a 168-unit ring has a hole of about 137.
         private bool TextInside(int diameter)
         {
             int hole = (int)(diameter - Thickness(T, diameter) * 2) - T.S(12);
@@ -80,7 +76,6 @@ namespace LanmeLio.Kit
             return string.IsNullOrEmpty(note) ? 0 : T.S(14) + Ui.WrappedHeight(note, T.Small, inner);
         }
 
-        /// <summary>The ring, the value and caption when under it, and the note.</summary>
         private int BodyHeight(int inner)
         {
             int d = Diameter(inner);
@@ -140,7 +135,6 @@ namespace LanmeLio.Kit
             }
         }
 
-        /// <summary>The value, then the caption in the tone's ink, each centred on cx.</summary>
         private void PaintValue(Graphics g, float cx, int top, int inner)
         {
             Size v = Ui.Measure(ValueText, T.Big);
@@ -152,10 +146,8 @@ namespace LanmeLio.Kit
             Ui.TextFit(g, caption, T.SmallBold, Palette.Ink(tone), (int)Math.Round(cx - w / 2f), top + v.Height + T.S(2), w);
         }
 
-        /// <summary>
-        /// Wrapped text centred line by line. It breaks at the same words as Ui.WrappedHeight
-        /// measures, since only the alignment differs from Ui.Wrapped.
-        /// </summary>
+        // Breaks at the same words as Ui.WrappedHeight measures: only the alignment differs from
+        // Ui.Wrapped.
         private static void Centred(Graphics g, string text, Font font, Color color, Rectangle bounds)
         {
             if (string.IsNullOrEmpty(text) || bounds.Width <= 0) return;

@@ -21,7 +21,6 @@ namespace LanmeLio.Kit
             return parts.Length == 0 ? url : url + "?" + string.Join("&", parts);
         }
 
-        /// <summary>One parameter.</summary>
         public static Dictionary<string, string> P(string key, string value)
         {
             var p = new Dictionary<string, string>();

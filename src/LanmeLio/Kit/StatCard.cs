@@ -90,7 +90,7 @@ namespace LanmeLio.Kit
             Ui.Bar(g, new RectangleF(Pad, barY, inner, T.F(8)), fraction.Value, Palette.Of(Plain ? Tone.Info : tone), Palette.Track);
         }
 
-        /// <summary>The distance in pixels from a line's top to its baseline.</summary>
+        // The distance in pixels from a line's top to its baseline.
         private static float Ascent(Font font)
         {
             FontFamily f = font.FontFamily;

@@ -28,7 +28,6 @@ namespace LanmeLio.Kit
             IconsLarge = IconFont(18);
         }
 
-        /// <summary>Screen pixels per 96 DPI unit, 1 or more.</summary>
         public float Scale { get; private set; }
 
         public Font AppTitle { get; private set; }
@@ -40,10 +39,12 @@ namespace LanmeLio.Kit
         public Font Label { get; private set; }
         public Font Big { get; private set; }
 
-        /// <summary>The system's icon font for button and row glyphs; null where it isn't installed.</summary>
+        /// <summary>
+        /// The system's icon font for button and row glyphs (IconsLarge at tile size); both are null
+        /// where it isn't installed.
+        /// </summary>
         public Font Icons { get; private set; }
 
-        /// <summary>The icon font at tile size; null where it isn't installed.</summary>
         public Font IconsLarge { get; private set; }
 
         /// <summary>Whole pixels for a size in units, rounded: S(10) at 1.25 is 13.</summary>
@@ -52,16 +53,13 @@ namespace LanmeLio.Kit
             return (int)Math.Round(units * Scale);
         }
 
-        /// <summary>Fractional pixels for a size in units.</summary>
         public float F(double units)
         {
             return (float)(units * Scale);
         }
 
-        /// <summary>
-        /// A named weight such as "Segoe UI Semibold" that isn't installed falls back to the bold
-        /// style of the plain family, and a missing family to the system's sans-serif.
-        /// </summary>
+        // A weight such as "Segoe UI Semibold" that isn't installed falls back to the bold style
+        // of the plain family, and a missing family to the system's sans-serif.
         private Font Make(string name, double size, FontStyle style)
         {
             float px = F(size);

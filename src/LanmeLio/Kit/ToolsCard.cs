@@ -33,13 +33,11 @@ namespace LanmeLio.Kit
             get { return Ui.Measure("Ag", T.BodyBold).Height; }
         }
 
-        /// <summary>The text column: the width less the row's button and a gap of 16.</summary>
         private int TextWidth(int inner, Tool tool)
         {
             return Math.Max(10, inner - tool.Button.Width - T.S(16));
         }
 
-        /// <summary>The name, 2, the wrapped description; at least the button's height.</summary>
         private int RowHeight(int inner, Tool tool)
         {
             int h = NameHeight + T.S(2) + Ui.WrappedHeight(tool.Description, T.Small, TextWidth(inner, tool));
@@ -95,7 +93,6 @@ namespace LanmeLio.Kit
             }
         }
 
-        /// <summary>One tool: its name, its description, its page's path on the site and its button.</summary>
         private sealed class Tool
         {
             public Tool(string name, string description, string path)
