@@ -50,11 +50,8 @@ namespace LanmeLio.Kit
 
         protected AppHeader Header { get; private set; }
 
-        /// <summary>The client size the window opens at, cut to the screen's working area.</summary>
-        protected Size InitialSize { get; set; }
-
-        /// <summary>What the Privacy button shows.</summary>
-        protected string PrivacyText { get; set; }
+        protected Size InitialSize { get; set; }     // the client size it opens at, cut to the screen's working area
+        protected string PrivacyText { get; set; }   // what the Privacy button shows
 
         private static bool Quiet { get { return KitProgram.CaptureDir != null || KitProgram.Background; } }
 
@@ -94,7 +91,6 @@ namespace LanmeLio.Kit
             Header.Subtitle = text;
         }
 
-        /// <summary>Shows one card that says the window is busy, alone.</summary>
         protected void ShowBusy(string title, string text)
         {
             MessageCard m = Message();
@@ -102,7 +98,7 @@ namespace LanmeLio.Kit
             ShowCards(m);
         }
 
-        /// <summary>Shows one message alone; the caller adds its buttons to the card returned.</summary>
+        // The caller adds its buttons to the card returned.
         protected MessageCard ShowMessage(Tone tone, string title, string text)
         {
             MessageCard m = Message();
@@ -117,7 +113,6 @@ namespace LanmeLio.Kit
             return message;
         }
 
-        /// <summary>Replaces the visible cards with these, in this order, from the top.</summary>
         protected void ShowCards(params CardBase[] shown)
         {
             body.SuspendLayout();
@@ -136,7 +131,6 @@ namespace LanmeLio.Kit
             Relayout();
         }
 
-        /// <summary>Measures the visible cards again and places them in the grid.</summary>
         protected void Relayout()
         {
             if (cards.Count == 0) return;
@@ -235,7 +229,7 @@ namespace LanmeLio.Kit
             }
         }
 
-        /// <summary>Paints a control's children, and theirs, as they stand, clipped to their parents.</summary>
+        // Paints a control's children, and theirs, as they stand, clipped to their parents.
         private void PaintChildren(Control parent, Graphics g, Point origin, Rectangle clip)
         {
             for (int i = parent.Controls.Count - 1; i >= 0; i--)
@@ -270,10 +264,8 @@ namespace LanmeLio.Kit
             if (KitProgram.Background) WindowState = FormWindowState.Minimized;
         }
 
-        /// <summary>
-        /// The theme is not disposed with the window: Mono still hands queued visibility messages to
-        /// the cards after the window is gone, and they measure their text with the theme's fonts.
-        /// </summary>
+        // The theme is not disposed with the window: Mono still hands queued visibility messages to
+        // the cards after the window is gone, and they measure their text with the theme's fonts.
         protected override void Dispose(bool disposing)
         {
             if (disposing && message != null) message.Dispose();
