@@ -57,25 +57,7 @@ namespace LanmeLio.LifeTest
 
         private List<List<FlatButton>> Rows(int inner)
         {
-            var rows = new List<List<FlatButton>>();
-            var row = new List<FlatButton>();
-            int used = 0;
-            foreach (var b in buttons)
-            {
-                // A row always takes at least one button, even one wider than the space, so no row
-                // is ever empty.
-                if (row.Count > 0 && used + b.Width > inner)
-                {
-                    rows.Add(row);
-                    row = new List<FlatButton>();
-                    used = 0;
-                }
-                row.Add(b);
-                // used includes the gap after each button, so the wrap test counts it too.
-                used += b.Width + T.S(8);
-            }
-            if (row.Count > 0) rows.Add(row);
-            return rows;
+            return Ui.ButtonRows(buttons, inner, T.S(8));
         }
 
         public override int MeasureHeight(int width)
