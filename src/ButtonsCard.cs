@@ -21,6 +21,7 @@ namespace LanmeLio.LifeTest
         public void SetText(string newText)
         {
             text = newText;
+            LayoutChildren();
             Invalidate();
         }
 
@@ -28,6 +29,7 @@ namespace LanmeLio.LifeTest
         {
             statusTone = tone;
             status = newStatus;
+            LayoutChildren();
             Invalidate();
         }
 

@@ -78,6 +78,7 @@ namespace LanmeLio.LifeTest
             {
                 var b = new FlatButton(T, texts[i], ButtonKind.Secondary, null);
                 b.Compact = true;
+                b.Visible = footerVisible;
                 int index = i;
                 b.Click += delegate { SetOption(index); if (OptionChanged != null) OptionChanged(index); };
                 options.Add(b);

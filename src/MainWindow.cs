@@ -253,6 +253,8 @@ namespace LanmeLio.LifeTest {
                     return l;
                 },
                 delegate(Loaded l) {
+                    // A switch to the demo, or another load, while this one ran replaced the store.
+                    if (store != st) return;
                     machine = l.Machine;
                     batt = l.Battery;
                     cond = l.Conditions;
@@ -288,6 +290,7 @@ namespace LanmeLio.LifeTest {
                     GoHome();
                 },
                 delegate(Exception ex) {
+                    if (store != st) return;
                     ShowMessage(Tone.Bad, "Could not read the battery", ex.Message).AddAction("Try again", ButtonKind.Primary, "\uE72C", delegate { LoadData(false); });
                     Relayout();
                 });
@@ -383,9 +386,9 @@ namespace LanmeLio.LifeTest {
                     // The in-flight flag is cleared on both the success path and the error path.
                     // Otherwise polling would stop for good.
                     polling = false;
-                    // The view may have changed, or a test may have started, while the read ran.
-                    // If so, the reading is dropped.
-                    if (view != View.Home || TestActive) return;
+                    // The view may have changed, a test may have started, or the demo switch may have
+                    // replaced the battery, while the read ran. If so, the reading is dropped.
+                    if (view != View.Home || TestActive || source != src) return;
                     batt = l.Battery;
                     cond = l.Conditions;
                     if (fake) cond.Brightness = cond.Brightness ?? 50;
@@ -919,6 +922,8 @@ namespace LanmeLio.LifeTest {
             bool drawSame = ra.AvgW != null && rb.AvgW != null && Math.Abs(rb.AvgW.Value - ra.AvgW.Value) / ra.AvgW.Value < 0.10;
             bool battSame = ra.FullWh != null && rb.FullWh != null && Math.Abs(rb.FullWh.Value - ra.FullWh.Value) / ra.FullWh.Value < 0.05;
             tone = d > 0 ? Tone.Good : (Math.Abs(d) < 5.0 / 60.0 ? Tone.Info : Tone.Warn);
+            // Without both capacities and both draws the cause can't be told.
+            if (ra.FullWh == null || rb.FullWh == null || ra.AvgW == null || rb.AvgW == null) return t1 + ".";
             if (drawSame && !battSame) return t1 + ". The power draw was similar, so the difference comes from the battery: it holds " + Analyzer.Wh(rb.FullWh.Value) + " instead of " + Analyzer.Wh(ra.FullWh.Value) + ".";
             if (battSame && !drawSame) return t1 + ". The battery held about the same energy, so the difference comes from the power draw: " + Analyzer.W(rb.AvgW.Value) + " instead of " + Analyzer.W(ra.AvgW.Value) + " (brightness, power mode, apps or updates).";
             if (drawSame && battSame) return t1 + ". Battery and power draw were both about the same.";

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using LanmeLio.Kit;
 using LanmeLio.LifeTest;
@@ -157,6 +159,15 @@ namespace BatteryLifeTest.Tests
                 w.Click("History", w.Card<ButtonsCard>("More"));
                 Assert.NotNull(w.Card<ItemsCard>("All tests"));
             }
+            TestRun unknownCapacity = Demo.History()[0];
+            unknownCapacity.FullMWh = null;
+            var store = new RunStore(dir, false);
+            store.Save(unknownCapacity, false);
+            store.Save(Demo.History()[2], false);
+            using (var w = new Window("--fake-battery", "--data-dir", dir, "--screen", "compare"))
+            {
+                Assert.Contains("New battery lasts", Window.Says(w.Card<CompareCard>()));
+            }
         }
 
         [Fact]
@@ -175,12 +186,19 @@ namespace BatteryLifeTest.Tests
         [Fact]
         public void TheDemoSwitchGoesBothWaysAndIsOffDuringATest()
         {
-            using (var w = new Window("--demo", "--fake-battery", "--data-dir", dir))
+            using (var w = new Window("--demo", "--fake-battery", "--data-dir", dir, "--sim-start", "60"))
             {
                 w.Click("Use my battery");
                 w.Pump(() => Window.Says(w.Card<NoticeCard>()).StartsWith("Test mode", StringComparison.Ordinal));
+                typeof(MainWindow).GetMethod("Poll", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(w.Form, null);
                 w.Click("Show demo");
+                w.Pump(() => !w.Field<bool>("polling"));
                 Assert.StartsWith("Demo —", Window.Says(w.Card<NoticeCard>()));
+                Assert.Contains("100", Window.Says(w.Card<StatCard>("Charge now")));
+                w.Button("Use my battery").PerformClick();
+                w.Button("Show demo").PerformClick();
+                w.Pump(() => !w.Form.UseWaitCursor);
+                Assert.Equal(3, w.Field<List<TestRun>>("runs").Count);
                 w.Click("Start demo test");
                 Assert.False(w.Button("Use my battery").Enabled);
             }
