@@ -281,7 +281,7 @@ namespace LanmeLio.LifeTest
             }
             // The average is rounded half to even: batteries at 80 and 61 give 70.5, which becomes
             // 70.
-            if (have > 0) r.WindowsPercent = (double)Math.Round(sum / have);
+            if (have > 0) r.WindowsPercent = Math.Round(sum / have);
         }
 
         private static long? Sum(List<Dictionary<string, object>> rows, string key)

@@ -448,8 +448,8 @@ namespace LanmeLio.LifeTest {
 
             // Stat cards
             chargeCard.Set(batt.Percent == null ? null : Math.Round(batt.Percent.Value).ToString("0", Inv), "%",
-                (batt.OnAc == true && batt.OnAc != null ? (batt.Charging ? "Charging" : "Plugged in") : "On battery") + (batt.Packs > 1 ? " · " + batt.Packs + " batteries" : ""),
-                batt.OnAc == true && batt.OnAc != null ? Tone.Warn : Tone.None);
+                (batt.OnAc == true ? (batt.Charging ? "Charging" : "Plugged in") : "On battery") + (batt.Packs > 1 ? " · " + batt.Packs + " batteries" : ""),
+                batt.OnAc == true ? Tone.Warn : Tone.None);
             // The charge gauge takes a 0–1 fraction and is empty when the charge is unknown.
             chargeCard.Fraction = batt.Percent == null ? (double?)null : batt.Percent.Value / 100.0;
 
@@ -834,14 +834,13 @@ namespace LanmeLio.LifeTest {
 
             // resCta is the same card the results page uses. FillCompareCta rewrites its texts and
             // actions for this pair before it is shown.
-            object[] order = new object[] { compareCard, cmpPct, cmpW, cmpActions, resCta, tools };
+            CardBase[] order = { compareCard, cmpPct, cmpW, cmpActions, resCta, tools };
             // Replacement CTA for the compared set if either is in the "replace" band.
             if (rb.SuggestReplacement || ra.SuggestReplacement) {
-                RunResult worst = rb.SuggestReplacement ? rb : ra;
-                shownResult = worst; // the battery link reads its capacity from shownResult
+                shownResult = rb.SuggestReplacement ? rb : ra; // the battery link reads its capacity from shownResult
             }
             FillCompareCta(ra, rb);
-            ShowCards(order.Cast<CardBase>().ToArray());
+            ShowCards(order);
             Ready(View.Compare);
         }
 
@@ -1072,7 +1071,7 @@ namespace LanmeLio.LifeTest {
             // The projection is hidden until 0.05 h, which is 3 minutes, of measured time.
             ms.Add(new LiveMetric("From 100%", r.T100 != null && r.Hours >= 0.05 ? Analyzer.Hm(r.T100.Value) : "—", r.T100 != null && r.Hours >= 0.05 ? "projected so far" : "after the % drops", Tone.Neutral));
             // Remaining time: clock-wise for Quick, projected for Standard/Full.
-            double remFrac, remHours;
+            double remFrac;
             string goal, endsIn = null;
             if (run.Length == TestLength.Quick) {
                 // A quick test ends at whichever comes first: 20 minutes (1200 s) or a 10-point

@@ -265,7 +265,7 @@ namespace LanmeLio.LifeTest {
         + LineH(g, t.Small) + t.F(14);
       // Tiles are painted only on the drawing pass, but tileH still advances y on the measuring
       // pass, so both passes agree on height.
-      for (int i = 0; i < tiles.Count && draw != false; i++) {
+      for (int i = 0; i < tiles.Count && draw; i++) {
         var rect = new RectangleF(m + i * (tw + gap), y, tw, tileH);
         Ui.Fill(g, Palette.Page, rect, t.F(10));
         float tx = rect.X + t.F(14), ty = y + t.F(14);
