@@ -317,7 +317,7 @@ namespace LanmeLio.LifeTest {
             int si = Array.IndexOf(LengthInfo.StopLevels, settings.StopLevel);
             // An unknown stored stop level falls back to 10 and option index 1, the index the
             // options are built with.
-            if (si < 0) { settings.StopLevel = 10; si = 1; }
+            if (si < 0) { settings.StopLevel = LengthInfo.DefaultStop; si = 1; }
             lengthChoice.SetOption(si);
             lengthChoice.OptionsVisible = settings.Length == TestLength.Full;
         }
@@ -1077,10 +1077,10 @@ namespace LanmeLio.LifeTest {
                 // A quick test ends at whichever comes first: 20 minutes (1200 s) or a 10-point
                 // drop. Progress is therefore the larger of the two fractions. Example: 8 min with
                 // a 3-point drop gives max(0.4, 0.3) = 0.4.
-                double fromClock = elapsed / 1200.0, fromPct = (start - cur) / 10.0;
+                double fromClock = elapsed / (LengthInfo.QuickMinutes * 60.0), fromPct = (start - cur) / LengthInfo.QuickDrop;
                 remFrac = Math.Max(fromClock, fromPct);
                 goal = "Ends after a 10% drop or 20 minutes";
-                endsIn = Analyzer.Hm(Math.Max(0, 1200.0 - elapsed) / 3600.0);
+                endsIn = Analyzer.Hm(Math.Max(0, LengthInfo.QuickMinutes * 60.0 - elapsed) / 3600.0);
             } else {
                 // Example: start 95%, end 10%, now 52.5% gives (95 − 52.5) / 85 = 0.5. When the
                 // start is at or below the end, progress shows 0.

@@ -62,7 +62,7 @@ namespace LanmeLio.LifeTest {
       if (len != null) o.Length = LengthInfo.Parse(len, TestLength.Quick);
       var stop = KitProgram.Option(a, "--stop");
       // A stop level outside 5–50 leaves StopLevel unset.
-      if (int.TryParse(stop, out n) && n >= 5 && n <= 50) o.StopLevel = n;
+      if (int.TryParse(stop, out n) && n >= LengthInfo.MinStop && n <= 50) o.StopLevel = n;
       return o;
     }
   }

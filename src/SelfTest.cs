@@ -277,18 +277,18 @@ namespace LanmeLio.LifeTest
             uint seed = 1;
 
             Stopwatch sw = Stopwatch.StartNew();
-            CpuWork.PageLoad(1800, ref seed);
+            CpuWork.PageLoad(LoadGenerator.PageLoadUnits, ref seed);
             double perThread = sw.Elapsed.TotalMilliseconds;
             log.AppendLine("  web page load: " + perThread.ToString("0", Inv) + " ms per thread (2 threads every 20 s)");
 
             sw.Restart();
             double[] field = new double[64 * 40];
-            CpuWork.Recalc(field, 64, 40, 1500, ref seed);
+            CpuWork.Recalc(field, 64, 40, LoadGenerator.RecalcPasses, ref seed);
             double recalc = sw.Elapsed.TotalMilliseconds;
             log.AppendLine("  office recalculation: " + recalc.ToString("0", Inv) + " ms (every 15 s)");
 
             sw.Restart();
-            for (int i = 0; i < 30; i++) CpuWork.Idct(3600, ref seed);
+            for (int i = 0; i < 30; i++) CpuWork.Idct(LoadGenerator.BlocksPerFrame, ref seed);
             // Average of 30 frames, in ms.
             double frame = sw.Elapsed.TotalMilliseconds / 30;
             // ms per frame times 30 frames is ms per second, and dividing by 10 gives percent of

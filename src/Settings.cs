@@ -13,7 +13,7 @@ namespace LanmeLio.LifeTest
         /// <summary>
         /// Defaults for a first start, or when the settings file is missing or unreadable.
         /// </summary>
-        public Settings() { Workload = Workload.Web; Length = TestLength.Full; StopLevel = 10; }
+        public Settings() { Workload = Workload.Web; Length = TestLength.Full; StopLevel = LengthInfo.DefaultStop; }
         public Workload Workload { get; set; }
         public TestLength Length { get; set; }
         public int StopLevel { get; set; }
@@ -119,7 +119,7 @@ namespace LanmeLio.LifeTest
                 s.Length = LengthInfo.Parse(Json.Str(o, "length"), s.Length);
                 double? stop = Json.Num(o, "stopLevel");
                 // Values outside 5 to 50 are ignored, and fractions are cut off.
-                if (stop != null && stop >= 5 && stop <= 50) s.StopLevel = (int)stop.Value;
+                if (stop != null && stop >= LengthInfo.MinStop && stop <= 50) s.StopLevel = (int)stop.Value;
             }
             catch (FormatException ex) { KitProgram.LogError(ex); }
             catch (IOException ex) { KitProgram.LogError(ex); }

@@ -242,7 +242,7 @@ namespace LanmeLio.LifeTest
                 // each load does different work.
                 load.Burst(2, i => {
                     uint s = (uint)(977 + i * 131 + pagesShown);
-                    return CpuWork.PageLoad(1800, ref s);
+                    return CpuWork.PageLoad(LoadGenerator.PageLoadUnits, ref s);
                 }, delegate { burstDone = true; });
                 tick.Interval = FrameMs;
             }
@@ -314,7 +314,7 @@ namespace LanmeLio.LifeTest
             load.Burst(1, i => {
                 uint s = (uint)(4099 + recalcs);
                 var grid = new double[64 * 40];
-                return CpuWork.Recalc(grid, 64, 40, 1500, ref s);
+                return CpuWork.Recalc(grid, 64, 40, LoadGenerator.RecalcPasses, ref s);
             }, null);
             for (int i = 0; i < cells.Length; i++)
             {

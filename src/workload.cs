@@ -128,7 +128,7 @@ namespace LanmeLio.LifeTest
             Run.Workload = setup.Workload;
             Run.Length = setup.Length;
             // Stop levels below 5 are raised to 5.
-            Run.StopLevel = Math.Max(5, setup.StopLevel);
+            Run.StopLevel = Math.Max(LengthInfo.MinStop, setup.StopLevel);
             Run.Simulated = source.Simulated;
             Run.Laptop = laptop;
             Run.Packs = Math.Max(1, first.Packs);
@@ -300,8 +300,8 @@ namespace LanmeLio.LifeTest
 
             if (Run.Length == TestLength.Quick)
             {
-                if (first - pct >= 10) { Finish("Quick test done: the charge dropped " + Math.Round(first - pct).ToString("0", Inv) + " points", true); return true; }
-                if (Elapsed >= 1200) { Finish("Quick test done: 20 minutes on battery", true); return true; }
+                if (first - pct >= LengthInfo.QuickDrop) { Finish("Quick test done: the charge dropped " + Math.Round(first - pct).ToString("0", Inv) + " points", true); return true; }
+                if (Elapsed >= LengthInfo.QuickMinutes * 60) { Finish("Quick test done: 20 minutes on battery", true); return true; }
             }
             else if (pct <= EndLevel)
             {
