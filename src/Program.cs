@@ -293,10 +293,10 @@ namespace LanmeLio.LifeTest {
       // The left column takes the extra row. For example, 7 facts give 4 on the left and 3 on the
       // right.
       int perCol = (int)Math.Ceiling(facts.Count / 2.0);
-      float ly0 = y, ry = y;
+      float ly = y, ry = y;
       for (int i = 0; i < facts.Count; i++) {
         bool left = i < perCol;
-        float fx = left ? m : m + colW + t.F(24), fy = left ? ly0 : ry;
+        float fx = left ? m : m + colW + t.F(24), fy = left ? ly : ry;
         // WrapH returns 0 for an empty value, so the single-line height keeps the row from
         // collapsing.
         float lineH = Math.Max(WrapH(g, facts[i].Value, t.Small, colW - keyW), LineH(g, t.Small));
@@ -304,10 +304,10 @@ namespace LanmeLio.LifeTest {
           Text(g, facts[i].Key, t.Small, Palette.Muted, fx, fy, keyW - t.F(8));
           Wrap(g, facts[i].Value, t.Small, Palette.Text, fx + keyW, fy, colW - keyW, true);
         }
-        if (left) ly0 += lineH + t.F(7); else ry += lineH + t.F(7);
+        if (left) ly += lineH + t.F(7); else ry += lineH + t.F(7);
       }
       // Continue below whichever column ended lower.
-      y = Math.Max(ly0, ry) + t.F(16);
+      y = Math.Max(ly, ry) + t.F(16);
 
       // Caveat footnote.
       string foot = "The workload is simulated by the app (synthetic and offline). Values come from the "

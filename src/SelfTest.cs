@@ -54,16 +54,16 @@ namespace LanmeLio.LifeTest
             for (double t = 0; t <= minutes * 60 + 0.1; t += 10)
             {
                 Sample s = new Sample { T = t };
-                double r2 = remaining - watts * 1000 * t / 3600;
-                s.Percent = Math.Round(r2 / (fullWh * 1000) * 100);
+                double remainingNow = remaining - watts * 1000 * t / 3600;
+                s.Percent = Math.Round(remainingNow / (fullWh * 1000) * 100);
                 if (energy)
                 {
-                    s.RemainingMWh = (long)r2;
+                    s.RemainingMWh = (long)remainingNow;
                     s.DrawMW = (long)(watts * 1000);
                 }
                 // A null or non-positive factor leaves the Windows estimate unset.
                 if (winFactor != null && winFactor > 0)
-                    s.WindowsSecondsLeft = (int)(r2 / (watts * 1000) * 3600 * winFactor.Value);
+                    s.WindowsSecondsLeft = (int)(remainingNow / (watts * 1000) * 3600 * winFactor.Value);
                 s.Brightness = 50;
                 r.Samples.Add(s);
             }

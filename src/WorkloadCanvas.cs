@@ -543,18 +543,18 @@ namespace LanmeLio.LifeTest
             // Wraps hue into [0, 1), negatives too: -0.1 becomes 0.9.
             hue = (hue % 1 + 1) % 1;
             double c = val * sat, x = c * (1 - Math.Abs(hue * 6 % 2 - 1)), m = val - c;
-            double r = 0, gg = 0, b = 0;
+            double r = 0, g = 0, b = 0;
             // The sector is 0..5 because hue is below 1; default covers sector 5.
             switch ((int)(hue * 6))
             {
-                case 0: r = c; gg = x; break;
-                case 1: r = x; gg = c; break;
-                case 2: gg = c; b = x; break;
-                case 3: gg = x; b = c; break;
+                case 0: r = c; g = x; break;
+                case 1: r = x; g = c; break;
+                case 2: g = c; b = x; break;
+                case 3: g = x; b = c; break;
                 case 4: r = x; b = c; break;
                 default: r = c; b = x; break;
             }
-            return Color.FromArgb((int)((r + m) * 255), (int)((gg + m) * 255), (int)((b + m) * 255));
+            return Color.FromArgb((int)((r + m) * 255), (int)((g + m) * 255), (int)((b + m) * 255));
         }
 
         // ---- office ---------------------------------------------------------
